@@ -342,12 +342,12 @@ namespace UpgradeSamples {
             /// else it returns the new filename created</returns>
             public string ProcessSln2005to2008(string fpath) {
                 System.IO.FileInfo file = new FileInfo(fpath);
-                string newpath = file.DirectoryName + "\\" + file.Name;
+                string newpath = Path.Combine(file.DirectoryName, file.Name);
 
                 if (file.Name.Contains("2005")) {
-                    newpath = file.DirectoryName + "\\" + file.Name.Replace("2005", "2008");
+                    newpath = Path.Combine(file.DirectoryName, file.Name.Replace("2005", "2008"));
                 } else if (!file.Name.Contains("2008")) {
-                    newpath = file.DirectoryName + "\\" + file.Name.Replace(file.Extension, "2008" + file.Extension);
+                    newpath = Path.Combine(file.DirectoryName, file.Name.Replace(file.Extension, "2008" + file.Extension));
                 }
                 newpath = newpath.Replace("\\\\", "\\");
 
@@ -405,12 +405,12 @@ namespace UpgradeSamples {
             /// else it returns the new filename created</returns>
             public string ProcessSln2008to2005(string fpath) {
                 System.IO.FileInfo file = new FileInfo(fpath);
-                string newpath = file.DirectoryName + "\\" + file.Name;
+                string newpath = Path.Combine(file.DirectoryName, file.Name);
 
                 if (file.Name.Contains("2008")) {
-                    newpath = file.DirectoryName + "\\" + file.Name.Replace("2008", "2005");
+                    newpath = Path.Combine(file.DirectoryName, file.Name.Replace("2008", "2005"));
                 } else if (!file.Name.Contains("2005")) {
-                    newpath = file.DirectoryName + "\\" + file.Name.Replace(file.Extension, "2005" + file.Extension);
+                    newpath = Path.Combine(file.DirectoryName, file.Name.Replace(file.Extension, "2005" + file.Extension));
                 }
                 newpath = newpath.Replace("\\\\", "\\");
 
@@ -468,12 +468,12 @@ namespace UpgradeSamples {
             /// else it returns the new filename created</returns>
             public string ProcessProj2005to2008(string fpath) {
                 System.IO.FileInfo file = new FileInfo(fpath);
-                string newpath = file.DirectoryName + "\\" + file.Name;
+                string newpath = Path.Combine(file.DirectoryName, file.Name);
 
                 if (file.Name.Contains("2005")) {
-                    newpath = file.DirectoryName + "\\" + file.Name.Replace("2005", "2008");
+                    newpath = Path.Combine(file.DirectoryName, file.Name.Replace("2005", "2008"));
                 } else if (!file.Name.Contains("2008")) {
-                    newpath = file.DirectoryName + "\\" + file.Name.Replace(file.Extension, "2008" + file.Extension);
+                    newpath = Path.Combine(file.DirectoryName, file.Name.Replace(file.Extension, "2008" + file.Extension));
                 }
                 newpath = newpath.Replace("\\\\", "\\");
 
@@ -543,12 +543,12 @@ namespace UpgradeSamples {
             /// else it returns the new filename created</returns>
             public string ProcessProj2008to2005(string fpath) {
                 System.IO.FileInfo file = new FileInfo(fpath);
-                string newpath = file.DirectoryName + "\\" + file.Name;
+                string newpath = Path.Combine(file.DirectoryName, file.Name);
 
                 if (file.Name.Contains("2008")) {
-                    newpath = file.DirectoryName + "\\" + file.Name.Replace("2008", "2005");
+                    newpath = Path.Combine(file.DirectoryName, file.Name.Replace("2008", "2005"));
                 } else if (!file.Name.Contains("2005")) {
-                    newpath = file.DirectoryName + "\\" + file.Name.Replace(file.Extension, "2005" + file.Extension);
+                    newpath = Path.Combine(file.DirectoryName, file.Name.Replace(file.Extension, "2005" + file.Extension));
                 }
                 newpath = newpath.Replace("\\\\", "\\");
 
