@@ -144,8 +144,12 @@ namespace UpgradeSamples {
                 string currentVer = null;
                 string fn2005 = null;
                 string fn2008 = null;
+                // Files of one name with and without 2005/2008 are handled together, the rest after them
+                string baseName = fis[0].Name.Replace("2005", "").Replace("2008", "");
+                List<System.IO.FileInfo> others = new List<System.IO.FileInfo>();
 
                 foreach (System.IO.FileInfo fi in fis) {
+                    if (fi.Name.Replace("2005", "").Replace("2008", "") != baseName) { others.Add(fi); continue; }
                     if (fi.Name.Contains("2005")) fn2005 = fi.FullName;
                     if (fi.Name.Contains("2008")) fn2008 = fi.FullName;
                     if ((fi.Name.Contains("2005") == false)
@@ -168,6 +172,7 @@ namespace UpgradeSamples {
                 }
 
                 if ((currentVer != null) && (fn2005 != null && fn2008 != null)) RunTfDelete(currentVer);
+                ProcessFiles(others.ToArray());
             }
 
             private string ProcessFile2005to2008(string fn) {
@@ -279,11 +284,12 @@ namespace UpgradeSamples {
                 string ret = null;
 
                 // Check filename to see if it has a version
-                if (filename.Contains("200")) {
-                    if (filename.Contains("2008")) ret = "2008";
-                    else if (filename.Contains("2005")) ret = "2005";
-                    else if (filename.Contains("2003")) ret = "2003";
-                    else if (filename.Contains("2002")) ret = "2002";
+                string name = Path.GetFileName(filename);
+                if (name.Contains("200")) {
+                    if (name.Contains("2008")) ret = "2008";
+                    else if (name.Contains("2005")) ret = "2005";
+                    else if (name.Contains("2003")) ret = "2003";
+                    else if (name.Contains("2002")) ret = "2002";
                 }
 
                 if (ret == null) {

@@ -32,8 +32,7 @@ namespace UpgradeSamples.Tests {
         readonly string _registry;
 
         public ProgramTests() {
-            // The program reads versions from the whole path: no 2002, 2003, 2005 or 2008 in it.
-            _root = Path.Combine(Path.GetTempPath(), "upgradesamples-" + Guid.NewGuid().ToString("N").Replace('2', 'x'));
+            _root = Path.Combine(Path.GetTempPath(), "upgradesamples-" + Guid.NewGuid().ToString("N"));
             _registry = Path.Combine(_root, "registry");
             Directory.CreateDirectory(_registry);
         }
@@ -109,6 +108,8 @@ namespace UpgradeSamples.Tests {
         public void Version2005FilesGetA2008AndA2005Copy() {
             Write("App/App.sln", Sln2005);
             Write("App/App.csproj", Proj2005);
+            // A year in the folder's path is not the file's version.
+            Write("VS2008/App/App.csproj", Proj2005);
             Run("Yes\n", "-notfs", _root);
             Assert.Equal(new[] { "App.csproj", "App.sln", "App2005.csproj", "App2005.sln", "App2008.csproj", "App2008.sln" }, Files("App"));
             Assert.Equal(Sln2005, Read("App/App.sln"));
@@ -131,6 +132,8 @@ namespace UpgradeSamples.Tests {
             Assert.DoesNotContain("ToolsVersion", proj);
             Assert.Contains("<ProjectGuid>{1A2B3C4F-0000-1111-2222-333344445555}</ProjectGuid>", proj);
             Assert.Contains("<OutputPath>bin\\Debug2005\\</OutputPath>", proj);
+            Assert.Equal(Read("App/App2008.csproj"), Read("VS2008/App/App2008.csproj"));
+            Assert.Equal(proj, Read("VS2008/App/App2005.csproj"));
         }
 
         [Fact]
@@ -159,11 +162,16 @@ namespace UpgradeSamples.Tests {
             Write("Solo/Solo2005.sln", Sln2005);
             Write("Pair/Pair2005.sln", "kept");
             Write("Pair/Pair2008.sln", "kept too");
-            Run("yes\n", "-notfs", _root);
+            // Unrelated files in one folder are each paired; none is deleted unconverted.
+            Write("Mixed/One.sln", Sln2005);
+            Write("Mixed/Two.sln", Sln2005);
+            Write("Mixed/Three2005.sln", Sln2005);
+            Run("yes\n", "-notfs", "-dodeletes", _root);
             Assert.Equal(new[] { "Solo2005.sln", "Solo2008.sln" }, Files("Solo"));
             Assert.Contains("Format Version 10.00", Read("Solo/Solo2008.sln"));
             Assert.Equal("kept", Read("Pair/Pair2005.sln"));
             Assert.Equal("kept too", Read("Pair/Pair2008.sln"));
+            Assert.Equal(new[] { "One2005.sln", "One2008.sln", "Three2005.sln", "Three2008.sln", "Two2005.sln", "Two2008.sln" }, Files("Mixed"));
         }
 
         [Fact]
